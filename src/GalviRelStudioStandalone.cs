@@ -95,7 +95,7 @@ sealed class LocalStudio : Form
                 Uri uri;
                 // The scheme, host and port must exactly match Origin. Other ports, other hosts
                 // and unparsable addresses are cancelled.
-                if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) || uri.GetLeftPart(System.UriPartial.Authority) != Origin) e.Cancel = true;
+                if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != Origin) e.Cancel = true;
             };
             core.NewWindowRequested += (_, e) => {
                 // A popup window is never opened. Only user-initiated https links go to the system
