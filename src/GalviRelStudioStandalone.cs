@@ -110,7 +110,7 @@ sealed class LocalStudio : Form
             // The origin is plain http, and a Secure cookie would not be sent to it.
             cookie.IsSecure = false;
             core.CookieManager.AddOrUpdateCookie(cookie);
-            core.Navigate("http://127.0.0.1:18781/studio/#sampler");
+            core.Navigate(Origin + "/studio/#sampler");
         }
         catch (Exception error)
         {
